@@ -60,7 +60,7 @@ namespace OneNoteWechat.Inbox
         /// <summary>
         /// Every request path is appended to this base, so it must carry no trailing slash.
         /// </summary>
-        public const string BaseUrl = "https://inbox.example";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("ONENOTEWECHAT_INBOX_URL") ?? "https://inbox.example";
 
         /// <summary>
         /// One shared client per process; the 15-second timeout applies to every inbox call.
