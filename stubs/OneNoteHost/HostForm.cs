@@ -14,10 +14,12 @@ using Microsoft.Office.Core;
 
 namespace OneNoteHost
 {
-    public class RibbonControl : IRibbonControl, IRibbonUI
+    public class RibbonControl : IRibbonControl
     {
         public string Id { get; set; }
     }
+
+    public class RibbonUI : IRibbonUI { }
 
     public static class AddIn
     {
@@ -105,7 +107,7 @@ namespace OneNoteHost
             var ui = XElement.Parse(xml);
             var onLoad = (string)ui.Attribute("onLoad");
             if (onLoad != null)
-                _addIn.GetType().GetMethod(onLoad).Invoke(_addIn, new object[] { new RibbonControl() });
+                _addIn.GetType().GetMethod(onLoad).Invoke(_addIn, new object[] { new RibbonUI() });
             foreach (var tab in ui.Descendants(Ui + "tab"))
             {
                 var page = new TabPage(Label(tab, "label"));

@@ -119,15 +119,15 @@ namespace OneNoteWechat.Tests
         [Fact]
         public void ShutdownStopsTheSyncAndTheUiThread()
         {
-            var token = SavedCredentials("shutdown-follower").AccessToken;
-            Env.Share("shutdown-follower", "article.html", "关闭后分享");
             Array custom = new object[0];
             _host.AddIn.OnBeginShutdown(ref custom);
             Assert.True(UiThread.LastShutdown.Wait(10000));
             Assert.Null(Connect.Instance);
+            // A sync that still ran would meet the revoked token and clear the credentials.
+            new InboxClient().Unbind(SavedCredentials("shutdown-follower").AccessToken);
             _host.Click("btnSync", "OnSync");
             Thread.Sleep(2000);
-            Assert.Equal(1, new InboxClient().GetStatus(token).PendingCount);
+            Assert.NotNull(CredentialStore.LoadToken());
         }
     }
 }
