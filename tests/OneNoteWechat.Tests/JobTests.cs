@@ -44,9 +44,10 @@ namespace OneNoteWechat.Tests
         [Fact]
         public void SharedLinkBecomesAPageWithNoClick()
         {
-            SavedCredentials("timer-follower");
+            var token = SavedCredentials("timer-follower").AccessToken;
             Env.Share("timer-follower", "deleted.html", "无需点击");
             Assert.Equal("无需点击", Title(Env.Wait(() => _host.Pages().SingleOrDefault())));
+            Env.Wait(() => new InboxClient().GetStatus(token).PendingCount == 0);
         }
 
         [Fact]
