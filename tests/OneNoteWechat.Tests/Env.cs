@@ -92,14 +92,12 @@ namespace OneNoteWechat.Tests
             return Wait(() => UiThread.Send(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f))));
         }
 
-        public static T OnUi<T>(Func<T> action) { return UiThread.Send(action); }
-
         /// <summary>Answers the add-in's message box with that caption and waits until it is gone.</summary>
         public static void Answer(string caption, DialogResult result = DialogResult.OK)
         {
             var box = Window(f => f.Text == caption && f.Modal);
-            OnUi(() => box.DialogResult = result);
-            Wait(() => !OnUi(() => box.Visible));
+            UiThread.Send(() => box.DialogResult = result);
+            Wait(() => !UiThread.Send(() => box.Visible));
         }
     }
 

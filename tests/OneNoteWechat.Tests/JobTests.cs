@@ -76,11 +76,11 @@ namespace OneNoteWechat.Tests
             var before = _host.Pages().Count;
             _host.Click("btnBind", "OnBind");
             var dialog = (BindDialog)Env.Window(f => f is BindDialog);
-            Func<string, Button> button = text => Env.Wait(() => Env.OnUi(() =>
+            Func<string, Button> button = text => Env.Wait(() => UiThread.Send(() =>
                 dialog.Controls.OfType<Button>().FirstOrDefault(c => c.Visible && c.Enabled && c.Text == text)));
             var fetch = button("获取绑定码");
-            Env.OnUi(() => { fetch.PerformClick(); return true; });
-            var code = Env.Wait(() => Env.OnUi(() => dialog.Controls.OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.Length == 8 && t.All(char.IsDigit))));
+            UiThread.Send(() => { fetch.PerformClick(); return true; });
+            var code = Env.Wait(() => UiThread.Send(() => dialog.Controls.OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.Length == 8 && t.All(char.IsDigit))));
             Assert.Equal(HttpStatusCode.OK, Env.Follower(new { from = "dialog-follower", text = code }));
             Env.Share("dialog-follower", "deleted.html", "绑定后分享");
             Env.Answer("微信收集");
@@ -93,7 +93,7 @@ namespace OneNoteWechat.Tests
             Env.Answer("微信收集", DialogResult.Yes);
             Env.Wait(() => CredentialStore.LoadToken() == null);
             Assert.Throws<UnauthorizedAccessException>(() => new InboxClient().GetStatus(token));
-            Env.OnUi(() => { dialog.Close(); return true; });
+            UiThread.Send(() => { dialog.Close(); return true; });
         }
 
         [Fact]
