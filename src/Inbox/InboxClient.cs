@@ -116,10 +116,10 @@ namespace OneNoteWechat.Inbox
             };
         }
 
-        public List<InboxItem> Pull(string accessToken, int limit = 20, CancellationToken cancellation = default(CancellationToken))
+        public List<InboxItem> Pull(string accessToken, int limit = 20, CancellationToken cancellation = default(CancellationToken), long cursor = 0)
         {
-            // The cursor is fixed at 0; progress relies entirely on acked items leaving the inbox.
-            var body = Get(accessToken, "/v1/inbox?cursor=0&limit=" + limit, cancellation);
+            // Items with a sequence above the cursor; acked items also leave the inbox.
+            var body = Get(accessToken, "/v1/inbox?cursor=" + cursor + "&limit=" + limit, cancellation);
             var root = Json.Deserialize<Dictionary<string, object>>(body);
             var list = new List<InboxItem>();
             object items;

@@ -54,7 +54,10 @@ namespace OneNoteWechat.Logging
                 Initialize();
                 lock (_gate)
                 {
-                    File.AppendAllText(_logFile,
+                    // Named by today's date at each write, so a process running past midnight
+                    // moves on to the next day's file.
+                    File.AppendAllText(Path.Combine(Path.GetDirectoryName(_logFile),
+                        "addin-" + DateTime.Now.ToString("yyyyMMdd") + ".log"),
                         DateTime.Now.ToString("HH:mm:ss.fff") + " [" + level + "] " +
                         "[pid=" + Process.GetCurrentProcess().Id + "] " +
                         message + Environment.NewLine);

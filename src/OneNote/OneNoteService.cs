@@ -153,9 +153,9 @@ namespace OneNoteWechat.OneNote
 
         private static string EscapeCData(string s)
         {
-            // Splits any "]]>" across two CDATA sections; for example "a]]>b" becomes
-            // "a]]]]><![CDATA[>b", which reads back as "a]]>b".
-            return (s ?? "").Replace("]]>", "]]]]><![CDATA[>");
+            // XCData itself splits any "]]>" across two CDATA sections when written, so "a]]>b"
+            // reads back as "a]]>b"; only null needs mapping here.
+            return s ?? "";
         }
     }
 }

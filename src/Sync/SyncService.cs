@@ -148,15 +148,17 @@ namespace OneNoteWechat.Sync
                 string lastPageId = null;
 
                 // Up to ten pull batches of 20; an item whose sync fails stays
-                // unacked and is pulled again later.
+                // unacked and is pulled again by a later run.
+                long cursor = 0;
                 for (int batch = 0; batch < 10; batch++)
                 {
                     cancellation.ThrowIfCancellationRequested();
-                    // The pull always asks from cursor 0, so acked items must vanish server-side
-                    // or the same items would come back every batch.
-                    var items = inbox.Pull(token, limit: 20, cancellation: cancellation);
+                    // Each batch asks past the last item of the one before, so an item that failed
+                    // is not written or counted again in this run.
+                    var items = inbox.Pull(token, limit: 20, cancellation: cancellation, cursor: cursor);
                     cancellation.ThrowIfCancellationRequested();
                     if (items.Count == 0) break;
+                    cursor = items[items.Count - 1].Sequence;
 
                 // The section is re-resolved each batch on the UI thread, so a section deleted
                 // mid-sync is recreated.

@@ -192,11 +192,14 @@ namespace OneNoteWechat.UI
                 _pollCount++;
                 if (_pollCount > 200)
                 {
+                    // The code has expired: back to the unbound view, so a new one can be requested.
                     StopPolling();
+                    RefreshState();
+                    _statusLabel.Text = "绑定码已过期，请点击下方按钮重新获取。";
                     return;
                 }
                 var token = _pendingToken;
-                // Defensive stop; a token only exists after a successful CreatePairing.
+                // A token exists only after a successful CreatePairing, and until its binding succeeds.
                 if (token == null) { StopPolling(); return; }
 
                 ThreadPool.QueueUserWorkItem(_ =>
@@ -205,8 +208,9 @@ namespace OneNoteWechat.UI
                     {
                         var status = new InboxClient().GetStatus(token);
                         // A dialog already closed does not save credentials even if the bind
-                        // succeeded.
-                        if (status.OfficialAccountBound && !_closed)
+                        // succeeded; of overlapping polls, only the one that takes the token goes on.
+                        if (status.OfficialAccountBound && !_closed
+                            && Interlocked.CompareExchange(ref _pendingToken, null, token) == token)
                         {
                             CredentialStore.Save(_pendingDeviceId, token);
                             // Triggers a sync at once after binding rather than waiting for the
@@ -214,8 +218,6 @@ namespace OneNoteWechat.UI
                             SyncService.CheckNow();
                             BeginInvokeSafe(() =>
                             {
-                                // Several overlapping ticks can report success; each stops polling
-                                // and refreshes, so duplicate success boxes are possible.
                                 StopPolling();
                                 RefreshState();
                                 MessageBox.Show(this,

@@ -71,8 +71,9 @@ namespace OneNoteHost
         static readonly XNamespace Ui = "http://schemas.microsoft.com/office/2006/01/customui";
         readonly Notebook _notebook;
         readonly TabControl _ribbon = new TabControl { Dock = DockStyle.Top, Height = 130 };
-        readonly TreeView _tree = new TreeView { Dock = DockStyle.Left, Width = 260, HideSelection = false };
-        readonly TextBox _page = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        // Neither view scrolls: under Mono a scroll can hang while the add-in's UI thread reads the display.
+        readonly TreeView _tree = new TreeView { Dock = DockStyle.Left, Width = 260, HideSelection = false, Scrollable = false };
+        readonly TextBox _page = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true };
         readonly ToolTip _tips = new ToolTip();
         IDTExtensibility2 _addIn;
 
@@ -162,14 +163,16 @@ namespace OneNoteHost
             foreach (var section in notebook.Elements())
             {
                 var node = root.Nodes.Add((string)section.Attribute("name"));
-                foreach (var page in section.Elements())
+                foreach (var page in section.Elements().Reverse())
                 {
                     var child = node.Nodes.Add(TitleOf(page));
                     child.Tag = page;
                     if ((string)page.Attribute("ID") == selected) _tree.SelectedNode = child;
                 }
             }
-            _tree.ExpandAll();
+            // Newest page first, so the pages that fit are the latest; TreeView's ExpandAll would
+            // scroll to the end.
+            root.ExpandAll();
             _tree.EndUpdate();
         }
 

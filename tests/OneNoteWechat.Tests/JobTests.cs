@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -78,9 +79,16 @@ namespace OneNoteWechat.Tests
             var dialog = (BindDialog)Env.Window(f => f is BindDialog);
             Func<string, Button> button = text => Env.Wait(() => UiThread.Send(() =>
                 dialog.Controls.OfType<Button>().FirstOrDefault(c => c.Visible && c.Enabled && c.Text == text)));
+            Func<string> shownCode = () => UiThread.Send(() => dialog.Controls.OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.Length == 8 && t.All(char.IsDigit)));
             var fetch = button("获取绑定码");
             UiThread.Send(() => { fetch.PerformClick(); return true; });
-            var code = Env.Wait(() => UiThread.Send(() => dialog.Controls.OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.Length == 8 && t.All(char.IsDigit))));
+            Env.Wait(shownCode);
+            // Ten minutes of polls pass unanswered: the code expires and a new one can be asked for.
+            UiThread.Send(() => { typeof(BindDialog).GetField("_pollCount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, 200); return true; });
+            fetch = button("获取绑定码");
+            Assert.Null(shownCode());
+            UiThread.Send(() => { fetch.PerformClick(); return true; });
+            var code = Env.Wait(shownCode);
             Assert.Equal(HttpStatusCode.OK, Env.Follower(new { from = "dialog-follower", text = code }));
             Env.Share("dialog-follower", "deleted.html", "绑定后分享");
             Env.Answer("微信收集");
@@ -97,7 +105,7 @@ namespace OneNoteWechat.Tests
         }
 
         [Fact]
-        public void SyncPullsNothingUnboundDropsARevokedTokenAndKeepsALinkCardForAnUnfetchablePage()
+        public void SyncPullsNothingUnboundDropsARevokedTokenKeepsALinkCardForAnUnfetchablePageAndGetsPastAFullBatchThatFails()
         {
             CredentialStore.Clear();
             var unbound = Env.Bound("unbound-follower").AccessToken;
@@ -115,6 +123,12 @@ namespace OneNoteWechat.Tests
             Assert.Equal("打不开的文章", Title(page));
             Assert.Contains("<a href=\"" + missing + "\">打开微信原文</a>", Html(page));
             Assert.Equal(0, new InboxClient().GetStatus(token).PendingCount);
+
+            // A title that XML can't hold fails its page each time; the item after twenty of them is still written.
+            SavedCredentials("failing-follower");
+            for (var i = 0; i < 20; i++) Env.Share("failing-follower", "deleted.html", "标题\u0001" + i);
+            Env.Share("failing-follower", "deleted.html", "第二十一篇");
+            Assert.Single(SyncNow(), p => Title(p) == "第二十一篇");
         }
 
         [Fact]
