@@ -11,22 +11,21 @@ namespace OneNoteWechat.Logging
     public static class Logger
     {
         private static readonly object _gate = new object();
-        private static string _logFile;
+        private static string _logDir;
 
         public static void Initialize()
         {
             // Unlocked fast path; the second check under the lock makes initialisation happen
             // once.
-            if (_logFile != null) return;
+            if (_logDir != null) return;
             lock (_gate)
             {
-                if (_logFile != null) return;
+                if (_logDir != null) return;
                 var dir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "OneNoteWechat", "logs");
                 Directory.CreateDirectory(dir);
-                _logFile = Path.Combine(dir,
-                    "addin-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+                _logDir = dir;
             }
         }
 
@@ -56,7 +55,7 @@ namespace OneNoteWechat.Logging
                 {
                     // Named by today's date at each write, so a process running past midnight
                     // moves on to the next day's file.
-                    File.AppendAllText(Path.Combine(Path.GetDirectoryName(_logFile),
+                    File.AppendAllText(Path.Combine(_logDir,
                         "addin-" + DateTime.Now.ToString("yyyyMMdd") + ".log"),
                         DateTime.Now.ToString("HH:mm:ss.fff") + " [" + level + "] " +
                         "[pid=" + Process.GetCurrentProcess().Id + "] " +
