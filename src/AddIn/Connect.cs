@@ -45,7 +45,7 @@ namespace OneNoteWechat.AddIn
             catch { }
         }
 
-        private static void Initial()
+        private static void WriteBootTrace()
         {
             var logDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -64,7 +64,7 @@ namespace OneNoteWechat.AddIn
         /// </summary>
         static Connect()
         {
-            try { Initial(); }
+            try { WriteBootTrace(); }
             catch { }
 
             _addInDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
