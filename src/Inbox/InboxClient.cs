@@ -216,8 +216,7 @@ namespace OneNoteWechat.Inbox
 
             if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 throw new UnauthorizedAccessException(err ?? "设备令牌无效或已解绑");
-            int code = (int)resp.StatusCode;
-            throw new InvalidOperationException("服务请求失败 (" + code + "): " + (err ?? body));
+            throw new InvalidOperationException("服务请求失败 (" + (int)resp.StatusCode + "): " + (err ?? body));
         }
 
         private static string Str(Dictionary<string, object> d, string key)

@@ -244,13 +244,12 @@ namespace OneNoteWechat.Sync
                     ShowMessage(msg, MessageBoxIcon.Information);
                     if (lastPageId != null)
                     {
-                        string toNavigate = lastPageId;
                         // Posted rather than sent so navigation does not block this worker; it is
                         // skipped if shutdown began meanwhile.
                         UiThread.Post(() =>
                         {
                             if (!cancellation.IsCancellationRequested)
-                                new OneNoteService(cancellation).NavigateTo(toNavigate);
+                                new OneNoteService(cancellation).NavigateTo(lastPageId);
                         });
                     }
                 }
