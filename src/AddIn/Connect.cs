@@ -12,7 +12,7 @@ using OneNoteWechat.Sync;
 namespace OneNoteWechat.AddIn
 {
     /// <summary>
-    /// OneNote COM add-in — lite. Responsibilities only:
+    /// OneNote COM add-in. Responsibilities only:
     ///   1. OnConnection / OnStartupComplete → start SyncService background poll
     ///   2. Ribbon XML loading (GetCustomUI from embedded resource)
     ///   3. 绑定 / 立即同步 ribbon 动作
