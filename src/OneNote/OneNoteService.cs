@@ -123,13 +123,14 @@ namespace OneNoteWechat.OneNote
             // Existing title content is cleared so the page never shows a default title beside the
             // given one.
             titleEl.RemoveNodes();
+            // XCData splits any "]]>" across two CDATA sections itself when written.
             titleEl.Add(new XElement(One + "OE",
-                new XElement(One + "T", new XCData(EscapeCData(title ?? "微信文章")))));
+                new XElement(One + "T", new XCData(title ?? "微信文章"))));
 
             root.Add(new XElement(One + "Outline",
                 new XElement(One + "OEChildren",
                     new XElement(One + "HTMLBlock",
-                        new XElement(One + "Data", new XCData(EscapeCData(fullHtml)))))));
+                        new XElement(One + "Data", new XCData(fullHtml))))));
 
             _cancellation.ThrowIfCancellationRequested();
             // DateTime.MinValue skips the last-modified conflict check, so this write always
@@ -149,13 +150,6 @@ namespace OneNoteWechat.OneNote
             {
                 Logger.Warn("NavigateTo failed: " + ex.Message);
             }
-        }
-
-        private static string EscapeCData(string s)
-        {
-            // XCData itself splits any "]]>" across two CDATA sections when written, so "a]]>b"
-            // reads back as "a]]>b"; only null needs mapping here.
-            return s ?? "";
         }
     }
 }
